@@ -13,8 +13,8 @@ namespace LumiSoft.SIP.UA
     /// </summary>
     public class Settings
     {
-        internal List<NetworkCredential> m_pCredentials = new List<NetworkCredential>();
-        internal List<Account> m_pAccounts = new List<Account>();
+        public List<NetworkCredential> m_pCredentials = new List<NetworkCredential>();
+        public List<Account> m_pAccounts = new List<Account>();
 
         public Settings(string file)
         {
