@@ -68,5 +68,25 @@ namespace Brasatix.Tests
             Assert.Single(app.Calls);
             Assert.True(declined.IsDisposed);
         }
+
+        [Fact]
+        public void AddressWithItsOwnDomainGoesThroughTheProxy()
+        {
+            app.Peer.Clear(603, 0);
+            Account account = Global.m_pSettings.Accounts[0];
+            // The shipped ProxyServer is 127.0.0.1:5060, the peer; the domain below resolves nowhere.
+            account.UseProxy = true;
+            try
+            {
+                Call("5551230003@sip.example.test");
+
+                Assert.Equal("INVITE sip:5551230003@sip.example.test", app.Peer.Next("INVITE"));
+                app.WaitForCall(SIP_CallState.Terminated);
+            }
+            finally
+            {
+                account.UseProxy = false;
+            }
+        }
     }
 }
