@@ -88,5 +88,19 @@ namespace Brasatix.Tests
                 account.UseProxy = false;
             }
         }
+
+        [Fact]
+        public void IncomingCallHungUpIsDeclined()
+        {
+            app.UseDemo();
+            app.Peer.Clear(200, 0);
+            app.Peer.Call();
+            wctrl_Call call = app.WaitForCall(SIP_CallState.Incoming);
+
+            app.Ui(() => App.Field<Button>(call, "m_pHangUp").PerformClick());
+
+            Assert.Equal("603", app.Peer.Next("603"));
+            Assert.Equal(SIP_CallState.Terminated, call.State);
+        }
     }
 }
