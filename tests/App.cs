@@ -138,7 +138,6 @@ namespace Brasatix.Tests
         public void Dispose()
         {
             Ui(() => Global.wfrm_Main.Close());
-            Peer.Dispose();
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Brasatix.Tests
     /// (password secret1001), answers the INVITEs the program sends, and calls the program as 1002.
     /// What it sees comes out of Next as "INVITE [uri]", "CANCEL", "BYE" or a status code.
     /// </summary>
-    public sealed class SipPeer : IDisposable
+    public sealed class SipPeer
     {
         private const string Nonce = "5d41402abc4b2a76";
         private readonly SIP_Stack m_pStack = new SIP_Stack();
@@ -153,11 +153,6 @@ namespace Brasatix.Tests
             {
                 return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLower();
             }
-        }
-
-        public void Dispose()
-        {
-            m_pStack.Stop();
         }
     }
 }

@@ -116,11 +116,6 @@ namespace LumiSoft.Net.SIP.Message
             return data;
         }
 
-        public override string ToString()
-        {
-            return Encoding.UTF8.GetString(ToByteData());
-        }
-
         /// <summary>
         /// Parses one datagram into a SIP_Request or a SIP_Response.
         /// </summary>

@@ -45,7 +45,6 @@ namespace LumiSoft.Net.SIP.Stack
         private readonly Dictionary<string, SIP_Dialog> m_pDialogs = new Dictionary<string, SIP_Dialog>();
         private Socket m_pSocket = null;
         private Timer m_pTimer = null;
-        private volatile bool m_IsRunning = false;
 
         public IPBindInfo[] BindInfo { get; set; } = new IPBindInfo[0];
 
@@ -67,16 +66,8 @@ namespace LumiSoft.Net.SIP.Stack
             m_pSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             m_pSocket.Bind(BindInfo[0].EndPoint);
             LocalEndPoint = (IPEndPoint)m_pSocket.LocalEndPoint;
-            m_IsRunning = true;
             m_pTimer = new Timer(OnTimer, null, 100, Timeout.Infinite);
             new Thread(ReceiveLoop) { IsBackground = true, Name = "SIP receive" }.Start();
-        }
-
-        public void Stop()
-        {
-            m_IsRunning = false;
-            m_pTimer.Dispose();
-            m_pSocket.Close();
         }
 
         /// <summary>
@@ -209,7 +200,7 @@ namespace LumiSoft.Net.SIP.Stack
         private void ReceiveLoop()
         {
             byte[] buffer = new byte[65535];
-            while (m_IsRunning)
+            while (true)
             {
                 try
                 {
@@ -306,14 +297,7 @@ namespace LumiSoft.Net.SIP.Stack
                     // A failing handler must not end the timer.
                 }
             }
-            try
-            {
-                m_pTimer.Change(100, Timeout.Infinite);
-            }
-            catch (ObjectDisposedException)
-            {
-                // Stopped.
-            }
+            m_pTimer.Change(100, Timeout.Infinite);
         }
     }
 }

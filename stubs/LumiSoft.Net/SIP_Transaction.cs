@@ -206,7 +206,7 @@ namespace LumiSoft.Net.SIP.Stack
         /// <summary>
         /// The To tag of every answer of this transaction.
         /// </summary>
-        public string ToTag { get; private set; }
+        internal string ToTag { get; private set; }
 
         /// <summary>
         /// The INVITE was canceled before a final answer; it was answered 487.
