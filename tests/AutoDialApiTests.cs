@@ -81,6 +81,8 @@ namespace Brasatix.Tests
             app.Peer.Clear(0, 0);
             Task<string> request = Task.Run(() => App.Get(8081, "/autodialrequest?mobileno=5550001111&waitresponse=true&callback=alert(1)"));
             app.Peer.Next("INVITE");
+            // The INVITE leaves before the window lists the call that the disconnect hangs up.
+            app.WaitForCall(SIP_CallState.Calling);
 
             Dictionary<string, string> disconnect = Get("/autodialdisconnectrequest?waitresponse=true");
 
