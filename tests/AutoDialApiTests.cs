@@ -39,7 +39,9 @@ namespace Brasatix.Tests
             Assert.Equal("Connect Request Accepted", answer["Callstatus"]);
             Assert.Equal("9876543210", answer["Lastcallno"]);
 
-            Assert.Equal("Disconnect Request Accepted", Get("/autodialdisconnectrequest")["Callstatus"]);
+            Dictionary<string, string> disconnect = Get("/autodialdisconnectrequest");
+            Assert.Equal("Disconnect Request Accepted", disconnect["Callstatus"]);
+            Assert.Equal("9876543210", disconnect["Lastcallno"]);
             Assert.Equal("CANCEL", app.Peer.Next("CANCEL"));
             app.WaitForCall(SIP_CallState.Terminated);
         }
@@ -122,6 +124,7 @@ namespace Brasatix.Tests
 
             Assert.Equal("BYE", app.Peer.Next("BYE"));
             Assert.Equal("Success", answer["Callstatus"]);
+            Assert.Equal("1002@127.0.0.1", answer["Lastcallno"]);
             Assert.NotEqual("00:00:00", answer["Callduration"]);
         }
     }

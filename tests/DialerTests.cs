@@ -38,6 +38,7 @@ namespace Brasatix.Tests
             try
             {
                 Assert.Equal("/autodialrequest?mobileno=5551234567&waitresponse=false", Dial(listener, "/uri:callto:5551234567"));
+                Assert.Equal("/autodialrequest?mobileno=%2B15551234567&waitresponse=false", Dial(listener, "/uri:tel:+15551234567"));
                 Assert.Equal("/autodialdisconnectrequest?&waitresponse=false", Dial(listener, "hangup:"));
             }
             finally

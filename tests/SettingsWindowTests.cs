@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Brasatix.SIP.UA.UI;
+using LumiSoft.SIP.UA;
 using Xunit;
 
 namespace Brasatix.Tests
@@ -72,6 +73,34 @@ namespace Brasatix.Tests
             Assert.Equal(new[] { "Information", "Details saved successfully..." }, shown);
             Assert.Equal("sip.example.test", Global.domainname);
             Assert.Equal(changed, Texts(app.Ui(() => new wfrm_Settings()), fields));
+        }
+
+        /// <summary>
+        /// The form shows the last account and credential of the file and no GNo: Save writes
+        /// the others back as they were.
+        /// </summary>
+        [Fact]
+        public void SaveKeepsWhatTheFormDoesNotShow()
+        {
+            string other = "<Credentials><UserName>1003</UserName><Password>secret1003</Password><Domain>127.0.0.1</Domain></Credentials>"
+                + "<Accounts><DisplayName>Other</DisplayName><UserName>1003</UserName><AOR>1003@127.0.0.1</AOR><Register>False</Register><RegisterInterval>60</RegisterInterval></Accounts>";
+            File.WriteAllText(SettingsFile, shipped.Replace("<Credentials>", other + "<Credentials>"));
+            Settings started = Global.m_pSettings;
+            Global.m_pSettings = new Settings(SettingsFile);
+            try
+            {
+                wfrm_Settings settings = app.Ui(() => new wfrm_Settings());
+                app.MessageBoxOf(() => settings.m_SaveButton_Click(null, EventArgs.Empty));
+            }
+            finally
+            {
+                Global.m_pSettings = started;
+            }
+
+            Settings saved = new Settings(SettingsFile);
+            Assert.Equal(new[] { "secret1003", "secret1001" }, saved.m_pCredentials.Select(c => c.Password));
+            Assert.Equal(new[] { "1003@127.0.0.1:60", "1001@127.0.0.1:3600" }, saved.Accounts.Select(a => a.AOR + ":" + a.RegisterInterval));
+            Assert.Contains("<GNo>1</GNo>", File.ReadAllText(SettingsFile));
         }
 
         [Fact]

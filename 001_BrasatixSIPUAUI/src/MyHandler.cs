@@ -64,7 +64,7 @@ namespace Brasatix.SIP.UA.UI
                             {
                                 if (Global.registration.State != SIP_UA_RegistrationState.Registered)
                                 {
-                                    resDic.Add("lastcallno", "NA");
+                                    resDic.Add("Lastcallno", "NA");
                                     resDic.Add("Callstatus", "Not Connected");
                                     resDic.Add("Callduration", "NA");
                                     resDic.Add("Audiofilename", "NA");
@@ -263,6 +263,7 @@ namespace Brasatix.SIP.UA.UI
                             {
                                 json_res = "false";
                             }
+                            Global.wfrm_Main.Invoke((MethodInvoker)(() => mob_no = Global.wfrm_Main.m_pCallUri.Text.Trim()));
                             Terminatecall();
                             call_duration = GetDurationText();
 
@@ -391,7 +392,7 @@ namespace Brasatix.SIP.UA.UI
                                     Thread.Sleep(1000);
                                 }
                             }
-                            else if (json_res.ToLower() == "false")
+                            else
                             {
                                 Thread.Sleep(1000);
                                 resDic.Add("Lastcallno", mob_no);
@@ -587,6 +588,7 @@ namespace Brasatix.SIP.UA.UI
                             {
                                 json_res = "false";
                             }
+                            inmob = getInMobile().Replace("sips:", "").Replace("sip:", "");
                             Terminatecall();
                             call_duration = GetDurationText();
 
@@ -674,7 +676,7 @@ namespace Brasatix.SIP.UA.UI
                                                     }
                                                 }
                                             }
-                                            resDic.Add("Lastcallno", mob_no);
+                                            resDic.Add("Lastcallno", inmob);
                                             resDic.Add("Callstatus", "Success");
                                             resDic.Add("Callduration", call_duration);
                                             resDic.Add("Audiofilename", Path.GetFileName(audio_filename));
@@ -693,7 +695,7 @@ namespace Brasatix.SIP.UA.UI
                                         }
                                         else
                                         {
-                                            resDic.Add("Lastcallno", mob_no);
+                                            resDic.Add("Lastcallno", inmob);
                                             resDic.Add("Callstatus", "Fail");
                                             resDic.Add("Callduration", "0");
                                             resDic.Add("Audiofilename", "NA");
@@ -715,7 +717,7 @@ namespace Brasatix.SIP.UA.UI
                                     Thread.Sleep(1000);
                                 }
                             }
-                            else if (json_res.ToLower() == "false")
+                            else
                             {
                                 Thread.Sleep(1000);
                                 resDic.Add("Lastcallno", inmob);
@@ -742,6 +744,8 @@ namespace Brasatix.SIP.UA.UI
             }
             catch (Exception ex)
             {
+                response.StatusCode = 500;
+                response.Content = ex.Message;
             }
             return true;
         }

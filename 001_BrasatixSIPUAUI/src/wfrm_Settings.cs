@@ -84,11 +84,12 @@ namespace Brasatix.SIP.UA.UI
         private Label m_FUSLblPassword = null;
         private TextBox m_UpPassword = null;
         /// <summary>
-        /// Playback file and audio path have no controls; they are kept from LoadSetting only so
-        /// that Save writes the same values back.
+        /// Playback file, audio path and GNo have no controls; they are kept from LoadSetting only
+        /// so that Save writes the same values back.
         /// </summary>
         private string m_tempPlayFile = null;
         private string m_tempAudioPath = null;
+        private string m_tempGNo = null;
 
         
         private Button m_SaveButton = null;
@@ -774,6 +775,7 @@ namespace Brasatix.SIP.UA.UI
                 m_BSListenerPortTxt.Text = DataUtils.GetValueString(dr,"ListenerPort");
                 m_tempPlayFile = DataUtils.GetValueString(dr, "PlayFile");
                 m_tempAudioPath = DataUtils.GetValueString(dr, "AudioPath");
+                m_tempGNo = DataUtils.GetValueString(dr, "GNo");
 
      
                 // The combo is selected by item text: GetValueBool(...).ToString() gives "True" or
@@ -849,15 +851,17 @@ namespace Brasatix.SIP.UA.UI
                 dbCredentials.Columns.Add("Password");
                 dbCredentials.Columns.Add("Domain");
 
-                // One row is written for each entry in Global.m_pSettings.m_pCredentials, and
-                // every row gets the same form values. If that collection is empty, no credential
-                // row is written, and the domain global is not updated.
+                // One row is written for each entry in Global.m_pSettings.m_pCredentials: the last
+                // row, the one the form shows, gets the form values and the others keep their own.
+                // If that collection is empty, no credential row is written, and the domain global
+                // is not updated.
                 foreach (NetworkCredential p in Global.m_pSettings.m_pCredentials)
                 {
+                    bool shown = p == Global.m_pSettings.m_pCredentials[Global.m_pSettings.m_pCredentials.Count - 1];
                     DataRow _RowWebsite = dbCredentials.NewRow();
-                    _RowWebsite["UserName"] = m_CUsernameTxt.Text;
-                    _RowWebsite["Password"] = m_CPasswordTxt.Text;
-                    _RowWebsite["Domain"] = m_CDomainTxt.Text;
+                    _RowWebsite["UserName"] = shown ? m_CUsernameTxt.Text : p.UserName;
+                    _RowWebsite["Password"] = shown ? m_CPasswordTxt.Text : p.Password;
+                    _RowWebsite["Domain"] = shown ? m_CDomainTxt.Text : p.Domain;
                     // Global.domainname is updated here together with the file, so the running
                     // program uses the new domain as soon as it is saved.
                     Global.domainname = m_CDomainTxt.Text;
@@ -878,21 +882,21 @@ namespace Brasatix.SIP.UA.UI
                 dbAccounts.Columns.Add("StunServer");
 
                 // Like credentials, the number of account rows follows
-                // Global.m_pSettings.m_pAccounts, and each row repeats the single set of form
-                // values.
+                // Global.m_pSettings.m_pAccounts, and only the last row takes the form values.
                 foreach (Account p in Global.m_pSettings.m_pAccounts)
                 {
+                    bool shown = p == Global.m_pSettings.m_pAccounts[Global.m_pSettings.m_pAccounts.Count - 1];
                     DataRow _RowWebsite = dbAccounts.NewRow();
-                    _RowWebsite["DisplayName"] = m_ADisplaynameTxt.Text;
-                    _RowWebsite["UserName"] = m_AUsernameTxt.Text;
-                    _RowWebsite["AOR"] = m_AAorText.Text;
+                    _RowWebsite["DisplayName"] = shown ? m_ADisplaynameTxt.Text : p.DisplayName;
+                    _RowWebsite["UserName"] = shown ? m_AUsernameTxt.Text : p.UserName;
+                    _RowWebsite["AOR"] = shown ? m_AAorText.Text : p.AOR;
                     // SelectedItem is always set, because InitUI selects index 0 and DropDownList
                     // prevents clearing it, so ToString gives "True" or "False".
-                    _RowWebsite["UseProxy"] = m_AUseProxycmb.SelectedItem.ToString();
-                    _RowWebsite["ProxyServer"] = m_AProxyServerTxt.Text;
-                    _RowWebsite["Register"] = m_ARegistercmb.SelectedItem.ToString();
-                    _RowWebsite["RegistrarServer"] = m_ARegistrarServerTxt.Text;
-                    _RowWebsite["RegisterInterval"] = m_ARegisterIntervalTxt.Text;
+                    _RowWebsite["UseProxy"] = shown ? m_AUseProxycmb.SelectedItem.ToString() : p.UseProxy.ToString();
+                    _RowWebsite["ProxyServer"] = shown ? m_AProxyServerTxt.Text : p.ProxyServer;
+                    _RowWebsite["Register"] = shown ? m_ARegistercmb.SelectedItem.ToString() : p.Register.ToString();
+                    _RowWebsite["RegistrarServer"] = shown ? m_ARegistrarServerTxt.Text : p.RegistrarServer;
+                    _RowWebsite["RegisterInterval"] = shown ? m_ARegisterIntervalTxt.Text : p.RegisterInterval.ToString();
                     // The STUN server column is always written empty; no control edits it.
                     _RowWebsite["StunServer"] = "";
                     dbAccounts.Rows.Add(_RowWebsite);
@@ -902,6 +906,7 @@ namespace Brasatix.SIP.UA.UI
                 // Add listener and upload settings table
                 DataTable dbBrasatixSettings = dsTemp.Tables.Add("BrasatixSettings");
                 dbBrasatixSettings.Columns.Add("ListenerPort");
+                dbBrasatixSettings.Columns.Add("GNo");
                 dbBrasatixSettings.Columns.Add("PlayFile");
                 dbBrasatixSettings.Columns.Add("AudioPath");
                 dbBrasatixSettings.Columns.Add("FtpEnable");
@@ -918,6 +923,7 @@ namespace Brasatix.SIP.UA.UI
                 _RowSettings["ListenerPort"] = m_BSListenerPortTxt.Text;
                 // The hidden values come from the last LoadSetting call; they stay null if no
                 // settings file was loaded.
+                _RowSettings["GNo"] = m_tempGNo;
                 _RowSettings["PlayFile"] = m_tempPlayFile;
                 _RowSettings["AudioPath"] = m_tempAudioPath;
                 _RowSettings["FtpEnable"] = this.m_FtpEnable.Text;

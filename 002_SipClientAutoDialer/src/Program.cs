@@ -44,11 +44,11 @@ namespace SipClientAutoDialer
                 else
                 {
                     // Prefixes are removed one after another, so "/uri:tel:123" becomes "123"; the
-                    // number is then put into the query unescaped.
+                    // number is then escaped into the query, so a leading plus stays a plus.
                     dialNumber = dialNumber.Replace("/uri:callto:", "").Trim();
                     dialNumber = dialNumber.Replace("/uri:tel:", "").Trim();
                     dialNumber = dialNumber.Replace("/uri:sip:", "").Trim();
-                    query = "http://localhost:" + portNumber + "/autodialrequest?mobileno=" + dialNumber + "&waitresponse=false";
+                    query = "http://localhost:" + portNumber + "/autodialrequest?mobileno=" + Uri.EscapeDataString(dialNumber) + "&waitresponse=false";
                 }
                 HttpWebRequest hwrequest = (HttpWebRequest)WebRequest.Create(query);
                 hwrequest.Method = "GET";

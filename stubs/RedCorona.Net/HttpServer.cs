@@ -28,6 +28,8 @@ namespace RedCorona.Net
         public string Content { get; set; } = "";
 
         public string ContentType { get; set; } = "text/html";
+
+        public int StatusCode { get; set; } = 200;
     }
 
     /// <summary>
@@ -90,7 +92,7 @@ namespace RedCorona.Net
             HttpResponse response = new HttpResponse();
             bool processed = Handlers.Exists(h => h.Process(this, request, response));
             byte[] body = Encoding.UTF8.GetBytes(response.Content);
-            context.Response.StatusCode = processed ? 200 : 404;
+            context.Response.StatusCode = processed ? response.StatusCode : 404;
             context.Response.ContentType = response.ContentType;
             context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);
