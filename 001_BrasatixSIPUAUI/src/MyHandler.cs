@@ -22,14 +22,11 @@ namespace Brasatix.SIP.UA.UI
         {
             try
             {
-                String mob_no = "", callback = "", json_res = "", inmob = "", last_call_status = "", audio_filename = "";
+                String mob_no = "", callback = "", json_res = "", inmob = "", wait_response = "", audio_filename = "";
                 Boolean playfile = false;
                 SIP_CallState call_status = SIP_CallState.Calling;
                 String call_duration = "";
-                String my_url = request.Url;
-                String my_url1 = my_url.Replace('?', '=');
-                String my_url2 = my_url1.Replace('&', '=');
-                String[] url_arr = my_url2.Split('=');
+                String[] url_arr = request.Url.Replace('?', '=').Replace('&', '=').Split('=');
                 Dictionary<string, string> resDic = new Dictionary<string, string>();
 
                 if (!Global.isRegisteredUser)
@@ -51,7 +48,7 @@ namespace Brasatix.SIP.UA.UI
                             callback = System.Convert.ToString(request.Query["callback"]);
                             playfile = System.Convert.ToBoolean(request.Query["playfile"]);
                         }
-                        catch (Exception ep)
+                        catch (Exception)
                         {
                         }
                         if (!IsCallbackName(callback))
@@ -103,18 +100,17 @@ namespace Brasatix.SIP.UA.UI
                             Thread.Sleep(1000);
                             try
                             {
-                                json_res = request.Query["waitresponse"].ToString();
+                                wait_response = request.Query["waitresponse"].ToString();
                             }
-                            catch (Exception waitException)
+                            catch (Exception)
                             {
-                                json_res = "false";
+                                wait_response = "false";
                             }
-                            if (json_res.ToLower() == "true")
+                            if (wait_response.ToLower() == "true")
                             {
                                 while (true)
                                 {
-                                    wctrl_Call[] calls2 = Global.m_pCallTab_Calls_Calls.Calls;
-                                    foreach (wctrl_Call call in calls2)
+                                    foreach (wctrl_Call call in Global.m_pCallTab_Calls_Calls.Calls)
                                     {
                                         call_status = call.State;
                                         call_duration = GetDurationText();
@@ -126,19 +122,19 @@ namespace Brasatix.SIP.UA.UI
                                         {
                                             if (!playfile)
                                             {
-                                                DateTime dt1 = DateTime.Now;
+                                                DateTime call_ended = DateTime.Now;
                                                 int trycnt = 0;
 
-                                                if (Directory.Exists((Application.StartupPath + "\\Recordings")))
+                                                if (Directory.Exists(Application.StartupPath + "\\Recordings"))
                                                 {
                                                     while(true)
                                                     {
                                                         audio_filename = "";
-                                                        foreach (string myfile in Directory.GetFiles((Application.StartupPath + "\\Recordings")))
+                                                        foreach (string myfile in Directory.GetFiles(Application.StartupPath + "\\Recordings"))
                                                         {
                                                             if (myfile.Contains(mob_no) && !myfile.Contains("_RecIn.wav") && !myfile.Contains("_RecOut.wav"))
                                                             {
-                                                                if (Directory.GetLastWriteTime(myfile) > dt1)
+                                                                if (Directory.GetLastWriteTime(myfile) > call_ended)
                                                                 {
                                                                     audio_filename = myfile;
 
@@ -257,11 +253,11 @@ namespace Brasatix.SIP.UA.UI
                         {
                             try
                             {
-                                json_res = request.Query["waitresponse"].ToString();
+                                wait_response = request.Query["waitresponse"].ToString();
                             }
-                            catch (Exception waitException)
+                            catch (Exception)
                             {
-                                json_res = "false";
+                                wait_response = "false";
                             }
                             Global.wfrm_Main.Invoke((MethodInvoker)(() => mob_no = Global.wfrm_Main.m_pCallUri.Text.Trim()));
                             Terminatecall();
@@ -269,12 +265,11 @@ namespace Brasatix.SIP.UA.UI
 
                             Thread.Sleep(1000);
 
-                            if (json_res.ToLower() == "true")
+                            if (wait_response.ToLower() == "true")
                             {
                                 while (true)
                                 {
-                                    wctrl_Call[] calls3 = Global.m_pCallTab_Calls_Calls.Calls;
-                                    foreach (wctrl_Call call in calls3)
+                                    foreach (wctrl_Call call in Global.m_pCallTab_Calls_Calls.Calls)
                                     {
                                         call_status = call.State;
                                         call_duration = GetDurationText();
@@ -289,19 +284,19 @@ namespace Brasatix.SIP.UA.UI
                                         {
                                             if (!playfile)
                                             {
-                                                DateTime dt1 = DateTime.Now;
+                                                DateTime call_ended = DateTime.Now;
                                                 int trycnt = 0;
 
-                                                if (Directory.Exists((Application.StartupPath + "\\Recordings")))
+                                                if (Directory.Exists(Application.StartupPath + "\\Recordings"))
                                                 {
                                                     while (true)
                                                     {
                                                         audio_filename = "";
-                                                        foreach (string myfile in Directory.GetFiles((Application.StartupPath + "\\Recordings")))
+                                                        foreach (string myfile in Directory.GetFiles(Application.StartupPath + "\\Recordings"))
                                                         {
                                                             if (myfile.Contains(mob_no) && !myfile.Contains("_RecIn.wav") && !myfile.Contains("_RecOut.wav"))
                                                             {
-                                                                if (Directory.GetLastWriteTime(myfile) > dt1)
+                                                                if (Directory.GetLastWriteTime(myfile) > call_ended)
                                                                 {
                                                                     audio_filename = myfile;
 
@@ -427,19 +422,18 @@ namespace Brasatix.SIP.UA.UI
                             Thread.Sleep(500);
                             try
                             {
-                                json_res = request.Query["waitresponse"].ToString();
+                                wait_response = request.Query["waitresponse"].ToString();
                             }
-                            catch (Exception waitException)
+                            catch (Exception)
                             {
-                                json_res = "false";
+                                wait_response = "false";
                             }
 
-                            if (json_res.ToLower() == "true")
+                            if (wait_response.ToLower() == "true")
                             {
                                 while (true)
                                 {
-                                    wctrl_Call[] calls3 = Global.m_pCallTab_Calls_Calls.Calls;
-                                    foreach (wctrl_Call call in calls3)
+                                    foreach (wctrl_Call call in Global.m_pCallTab_Calls_Calls.Calls)
                                     {
                                         call_status = call.State;
                                         call_duration = GetDurationText();
@@ -454,19 +448,19 @@ namespace Brasatix.SIP.UA.UI
                                         {
                                             if (!playfile)
                                             {
-                                                DateTime dt1 = DateTime.Now;
+                                                DateTime call_ended = DateTime.Now;
                                                 int trycnt = 0;
 
-                                                if (Directory.Exists((Application.StartupPath + "\\Recordings")))
+                                                if (Directory.Exists(Application.StartupPath + "\\Recordings"))
                                                 {
                                                     while (true)
                                                     {
                                                         audio_filename = "";
-                                                        foreach (string myfile in Directory.GetFiles((Application.StartupPath + "\\Recordings")))
+                                                        foreach (string myfile in Directory.GetFiles(Application.StartupPath + "\\Recordings"))
                                                         {
                                                             if (myfile.Contains(inmob) && !myfile.Contains("_RecIn.wav") && !myfile.Contains("_RecOut.wav"))
                                                             {
-                                                                if (Directory.GetLastWriteTime(myfile) > dt1)
+                                                                if (Directory.GetLastWriteTime(myfile) > call_ended)
                                                                 {
                                                                     audio_filename = myfile;
 
@@ -582,11 +576,11 @@ namespace Brasatix.SIP.UA.UI
                         {
                             try
                             {
-                                json_res = request.Query["waitresponse"].ToString();
+                                wait_response = request.Query["waitresponse"].ToString();
                             }
-                            catch (Exception waitException)
+                            catch (Exception)
                             {
-                                json_res = "false";
+                                wait_response = "false";
                             }
                             inmob = getInMobile().Replace("sips:", "").Replace("sip:", "");
                             Terminatecall();
@@ -594,12 +588,11 @@ namespace Brasatix.SIP.UA.UI
 
                             Thread.Sleep(1000);
 
-                            if (json_res.ToLower() == "true")
+                            if (wait_response.ToLower() == "true")
                             {
                                 while (true)
                                 {
-                                    wctrl_Call[] calls3 = Global.m_pCallTab_Calls_Calls.Calls;
-                                    foreach (wctrl_Call call in calls3)
+                                    foreach (wctrl_Call call in Global.m_pCallTab_Calls_Calls.Calls)
                                     {
                                         call_status = call.State;
                                         call_duration = GetDurationText();
@@ -614,19 +607,19 @@ namespace Brasatix.SIP.UA.UI
                                         {
                                             if (!playfile)
                                             {
-                                                DateTime dt1 = DateTime.Now;
+                                                DateTime call_ended = DateTime.Now;
                                                 int trycnt = 0;
 
-                                                if (Directory.Exists((Application.StartupPath + "\\Recordings")))
+                                                if (Directory.Exists(Application.StartupPath + "\\Recordings"))
                                                 {
                                                     while (true)
                                                     {
                                                         audio_filename = "";
-                                                        foreach (string myfile in Directory.GetFiles((Application.StartupPath + "\\Recordings")))
+                                                        foreach (string myfile in Directory.GetFiles(Application.StartupPath + "\\Recordings"))
                                                         {
                                                             if (myfile.Contains(inmob) && !myfile.Contains("_RecIn.wav") && !myfile.Contains("_RecOut.wav"))
                                                             {
-                                                                if (Directory.GetLastWriteTime(myfile) > dt1)
+                                                                if (Directory.GetLastWriteTime(myfile) > call_ended)
                                                                 {
                                                                     audio_filename = myfile;
 
@@ -763,7 +756,7 @@ namespace Brasatix.SIP.UA.UI
                 Global.wfrm_Main.Invoke((MethodInvoker)(() => Global.wfrm_Main.m_pCallUri.Text = mob_uri));
                 Thread.Sleep(1000);
             }
-            catch (Exception i)
+            catch (Exception)
             {
             }
 
@@ -780,7 +773,7 @@ namespace Brasatix.SIP.UA.UI
                     break;
                 }
             }
-            catch (Exception i)
+            catch (Exception)
             {
             }
             return mob_uri;
@@ -790,11 +783,9 @@ namespace Brasatix.SIP.UA.UI
         {
             try
             {
-                object sender = new object();
-                EventArgs e = new EventArgs();
-                Global.wfrm_Main.Invoke((MethodInvoker)(() => Global.wfrm_Main.m_pCall_Click(sender, e)));
+                Global.wfrm_Main.Invoke((MethodInvoker)(() => Global.wfrm_Main.m_pCall_Click(new object(), new EventArgs())));
             }
-            catch (Exception i)
+            catch (Exception)
             {
             }
         }
@@ -803,15 +794,13 @@ namespace Brasatix.SIP.UA.UI
         {
             try
             {
-                object sender = new object();
-                EventArgs e = new EventArgs();
                 foreach (wctrl_Call call in Global.m_pCallTab_Calls_Calls.Calls)
                 {
                     Global.wfrm_Main.Invoke((MethodInvoker)(() => call.m_pAccept.PerformClick()));
                     break;
                 }
             }
-            catch (Exception i)
+            catch (Exception)
             {
             }
         }
@@ -821,15 +810,13 @@ namespace Brasatix.SIP.UA.UI
             String duration = "";
             try
             {
-                object sender = new object();
-                EventArgs e = new EventArgs();
                 foreach (wctrl_Call call in Global.m_pCallTab_Calls_Calls.Calls)
                 {
                     Global.wfrm_Main.Invoke((MethodInvoker)(() => duration = call.m_pDuration.Text));
                     break;
                 }
             }
-            catch (Exception i)
+            catch (Exception)
             {
             }
 
@@ -845,7 +832,7 @@ namespace Brasatix.SIP.UA.UI
                     Global.wfrm_Main.Invoke((MethodInvoker)(() => call.Terminate("Hang Up")));
                 }
             }
-            catch (Exception i)
+            catch (Exception)
             {
             }
         }
