@@ -51,7 +51,7 @@ namespace Brasatix.SIP.UA.UI
             else
             {
                 // The name, mobile number and e-mail go as typed, with no format check.
-                string res = Global.MakeRegRequest("BrasatixAutoDialerClient", Global.GetMac(), "bonrixdialer", txtName.Text.ToString(), txtMobile.Text.ToString(), txtEmail.Text.ToString());
+                string res = Global.MakeRegRequest("BrasatixAutoDialerClient", Global.GetMac(), "bonrixdialer", txtName.Text, txtMobile.Text, txtEmail.Text);
 
                 // The reply must equal this text letter for letter after lowercasing. Any other
                 // reply counts as a failed registration.

@@ -702,21 +702,21 @@ namespace Brasatix.SIP.UA.UI
             dsTemp.ReadXml(file);                
                                 
                     // Set Bindings
-            bool isMultiline = false;
+            bool isUdpSet = false;
             foreach(DataRow dr in dbBindings.Rows)
             {
-                if (!isMultiline)
+                if (!isUdpSet)
                 {
-                    m_BIpUdpTxt.Text = Convert.ToString( DataUtils.GetValueString(dr, "IPAddress"));
+                    m_BIpUdpTxt.Text = DataUtils.GetValueString(dr, "IPAddress");
                     // The port is read through GetValueInt and formatted back to text, so the box
                     // shows the integer that method returns rather than the raw file text.
-                    m_BPortUdpTxt.Text = Convert.ToString(DataUtils.GetValueInt(dr, "Port")); ;
-                    isMultiline = true;
+                    m_BPortUdpTxt.Text = Convert.ToString(DataUtils.GetValueInt(dr, "Port"));
+                    isUdpSet = true;
                 } 
                 else
                 {
-                    m_BIpTcpTxt.Text = Convert.ToString(DataUtils.GetValueString(dr, "IPAddress"));
-                    m_BPortTcpTxt.Text = Convert.ToString(DataUtils.GetValueInt(dr, "Port")); ;
+                    m_BIpTcpTxt.Text = DataUtils.GetValueString(dr, "IPAddress");
+                    m_BPortTcpTxt.Text = Convert.ToString(DataUtils.GetValueInt(dr, "Port"));
                 }
             }                  
             
@@ -726,7 +726,7 @@ namespace Brasatix.SIP.UA.UI
             foreach(DataRow dr in dbCredentials.Rows)
             { 
                   m_CUsernameTxt.Text = DataUtils.GetValueString(dr, "UserName");
-                  m_CPasswordTxt.Text = DataUtils.GetValueString(dr, "Password");;
+                  m_CPasswordTxt.Text = DataUtils.GetValueString(dr, "Password");
                
                   m_CDomainTxt.Text = DataUtils.GetValueString(dr, "Domain");
                   // The domain is also published to Global.domainname at load time, so other code
@@ -828,20 +828,20 @@ namespace Brasatix.SIP.UA.UI
                 // by position and reads the first one as UDP.
                 for (int i = 0; i < 2; i++)
                 {
-                    DataRow _RowWebsite = dbBindings.NewRow();
+                    DataRow _RowBinding = dbBindings.NewRow();
                     if (i == 0)
                     {
-                        _RowWebsite["Protocol"] = "UDP";
-                        _RowWebsite["IPAddress"] = m_BIpUdpTxt.Text;
-                        _RowWebsite["Port"] = m_BPortUdpTxt.Text;
-                        dbBindings.Rows.Add(_RowWebsite);
+                        _RowBinding["Protocol"] = "UDP";
+                        _RowBinding["IPAddress"] = m_BIpUdpTxt.Text;
+                        _RowBinding["Port"] = m_BPortUdpTxt.Text;
+                        dbBindings.Rows.Add(_RowBinding);
                     }
                     else if (i == 1)
                     {
-                        _RowWebsite["Protocol"] = "TCP";
-                        _RowWebsite["IPAddress"] = m_BIpTcpTxt.Text;
-                        _RowWebsite["Port"] = m_BPortTcpTxt.Text;
-                        dbBindings.Rows.Add(_RowWebsite);
+                        _RowBinding["Protocol"] = "TCP";
+                        _RowBinding["IPAddress"] = m_BIpTcpTxt.Text;
+                        _RowBinding["Port"] = m_BPortTcpTxt.Text;
+                        dbBindings.Rows.Add(_RowBinding);
                     }
                 }
 
@@ -858,14 +858,14 @@ namespace Brasatix.SIP.UA.UI
                 foreach (NetworkCredential p in Global.m_pSettings.m_pCredentials)
                 {
                     bool shown = p == Global.m_pSettings.m_pCredentials[Global.m_pSettings.m_pCredentials.Count - 1];
-                    DataRow _RowWebsite = dbCredentials.NewRow();
-                    _RowWebsite["UserName"] = shown ? m_CUsernameTxt.Text : p.UserName;
-                    _RowWebsite["Password"] = shown ? m_CPasswordTxt.Text : p.Password;
-                    _RowWebsite["Domain"] = shown ? m_CDomainTxt.Text : p.Domain;
+                    DataRow _RowCredential = dbCredentials.NewRow();
+                    _RowCredential["UserName"] = shown ? m_CUsernameTxt.Text : p.UserName;
+                    _RowCredential["Password"] = shown ? m_CPasswordTxt.Text : p.Password;
+                    _RowCredential["Domain"] = shown ? m_CDomainTxt.Text : p.Domain;
                     // Global.domainname is updated here together with the file, so the running
                     // program uses the new domain as soon as it is saved.
                     Global.domainname = m_CDomainTxt.Text;
-                    dbCredentials.Rows.Add(_RowWebsite);
+                    dbCredentials.Rows.Add(_RowCredential);
                 }
 
 
@@ -886,20 +886,20 @@ namespace Brasatix.SIP.UA.UI
                 foreach (Account p in Global.m_pSettings.m_pAccounts)
                 {
                     bool shown = p == Global.m_pSettings.m_pAccounts[Global.m_pSettings.m_pAccounts.Count - 1];
-                    DataRow _RowWebsite = dbAccounts.NewRow();
-                    _RowWebsite["DisplayName"] = shown ? m_ADisplaynameTxt.Text : p.DisplayName;
-                    _RowWebsite["UserName"] = shown ? m_AUsernameTxt.Text : p.UserName;
-                    _RowWebsite["AOR"] = shown ? m_AAorText.Text : p.AOR;
+                    DataRow _RowAccount = dbAccounts.NewRow();
+                    _RowAccount["DisplayName"] = shown ? m_ADisplaynameTxt.Text : p.DisplayName;
+                    _RowAccount["UserName"] = shown ? m_AUsernameTxt.Text : p.UserName;
+                    _RowAccount["AOR"] = shown ? m_AAorText.Text : p.AOR;
                     // SelectedItem is always set, because InitUI selects index 0 and DropDownList
                     // prevents clearing it, so ToString gives "True" or "False".
-                    _RowWebsite["UseProxy"] = shown ? m_AUseProxycmb.SelectedItem.ToString() : p.UseProxy.ToString();
-                    _RowWebsite["ProxyServer"] = shown ? m_AProxyServerTxt.Text : p.ProxyServer;
-                    _RowWebsite["Register"] = shown ? m_ARegistercmb.SelectedItem.ToString() : p.Register.ToString();
-                    _RowWebsite["RegistrarServer"] = shown ? m_ARegistrarServerTxt.Text : p.RegistrarServer;
-                    _RowWebsite["RegisterInterval"] = shown ? m_ARegisterIntervalTxt.Text : p.RegisterInterval.ToString();
+                    _RowAccount["UseProxy"] = shown ? m_AUseProxycmb.SelectedItem.ToString() : p.UseProxy.ToString();
+                    _RowAccount["ProxyServer"] = shown ? m_AProxyServerTxt.Text : p.ProxyServer;
+                    _RowAccount["Register"] = shown ? m_ARegistercmb.SelectedItem.ToString() : p.Register.ToString();
+                    _RowAccount["RegistrarServer"] = shown ? m_ARegistrarServerTxt.Text : p.RegistrarServer;
+                    _RowAccount["RegisterInterval"] = shown ? m_ARegisterIntervalTxt.Text : p.RegisterInterval.ToString();
                     // The STUN server column is always written empty; no control edits it.
-                    _RowWebsite["StunServer"] = "";
-                    dbAccounts.Rows.Add(_RowWebsite);
+                    _RowAccount["StunServer"] = "";
+                    dbAccounts.Rows.Add(_RowAccount);
                 }
 
               
